@@ -1,0 +1,26 @@
+using System.Windows.Forms;
+
+namespace praktika;
+
+partial class Form1
+{
+    private System.ComponentModel.IContainer? components = null;
+
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing && components != null)
+        {
+            components.Dispose();
+        }
+
+        base.Dispose(disposing);
+    }
+
+    private void InitializeComponent()
+    {
+        components = new System.ComponentModel.Container();
+        AutoScaleMode = AutoScaleMode.Font;
+        ClientSize = new System.Drawing.Size(800, 450);
+        Text = "Form1";
+    }
+}
