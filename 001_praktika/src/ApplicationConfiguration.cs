@@ -9,6 +9,9 @@ internal static class ApplicationConfiguration
         // These must run before the first window is created.
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
+        // The Windows Forms of net48 and of Mono have no high-DPI mode to set.
+#if NET
         Application.SetHighDpiMode(HighDpiMode.SystemAware);
+#endif
     }
 }

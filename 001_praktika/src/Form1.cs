@@ -16,7 +16,7 @@ public partial class Form1 : Form
     private const string ConnectionString =
         "Host=db.example;Port=5432;Database=dbwork;Username=app_user;Password=<password>;Search Path=app_user";
 
-    private readonly Dictionary<string, TableInfo> tables = new()
+    internal readonly Dictionary<string, TableInfo> tables = new()
     {
         ["authors"] = new("id"),
         ["books"] = new("id"),
@@ -381,7 +381,7 @@ public partial class Form1 : Form
         }
     }
 
-    private void PrepareTable(string tableName, DataTable dataTable)
+    internal void PrepareTable(string tableName, DataTable dataTable)
     {
         var table = tables[tableName];
         // The reader's schema may mark columns read-only or non-null. Both are lifted so blank
@@ -500,13 +500,13 @@ public partial class Form1 : Form
         return tables[SelectedTableName()];
     }
 
-    private static string Q(string identifier)
+    internal static string Q(string identifier)
     {
         // Wraps the name in double quotes and doubles any inner quote, so a"b becomes "a""b".
         return "\"" + identifier.Replace("\"", "\"\"") + "\"";
     }
 
-    private sealed class TableInfo
+    internal sealed class TableInfo
     {
         public TableInfo(params string[] primaryKeys)
         {
