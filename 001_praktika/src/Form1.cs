@@ -13,7 +13,9 @@ public partial class Form1 : Form
     private const string SchemaName = "app_user";
     private const string AdminLogin = "admin";
     private const string AdminPassword = "admin";
-    private const string ConnectionString =
+    // PRAKTIKA_CONNECTION points the program at another server, such as the local one that
+    // db/start.sh starts.
+    private static readonly string ConnectionString = Environment.GetEnvironmentVariable("PRAKTIKA_CONNECTION") ??
         "Host=db.example;Port=5432;Database=dbwork;Username=app_user;Password=<password>;Search Path=app_user";
 
     internal readonly Dictionary<string, TableInfo> tables = new()
