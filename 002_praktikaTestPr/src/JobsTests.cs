@@ -83,7 +83,7 @@ public class JobsTests
         var row = RowIndex(grid, "id", first);
         Type(grid, row, "name", "Не сохранено");
         Dismiss(() => Button(form, "Обновить").PerformClick());
-        Assert.AreEqual("Первый", Grid(form).Rows[RowIndex(Grid(form), "id", first)].Cells["name"].Value);
+        Assert.AreEqual("Первый", grid.Rows[RowIndex(grid, "id", first)].Cells["name"].Value);
     }
 
     [TestMethod]
@@ -105,7 +105,7 @@ public class JobsTests
         Button(form, "Удалить").PerformClick();
         Assert.AreEqual("Сохранено", Dismiss(() => Button(form, "Сохранить").PerformClick()));
         var id = Scalar("select id from app_user.authors where name = @p0", name);
-        Assert.AreEqual(id, Grid(form).Rows[RowIndex(Grid(form), "name", name)].Cells["id"].Value);
+        Assert.AreEqual(id, grid.Rows[RowIndex(grid, "name", name)].Cells["id"].Value);
     }
 
     [TestMethod]
