@@ -431,12 +431,12 @@ public partial class Form1 : Form
 
     private void UpdateRow(NpgsqlConnection connection, NpgsqlTransaction transaction, string tableName, TableInfo table, DataRow row)
     {
-        // Every non-key column is written, changed or not. Key columns only identify the row,
-        // using their original values.
+        // Every column but the generated keys is written, changed or not, so an edited key of
+        // book_tags is saved too. The row is found by its original key values.
         var columns = currentTable!.Columns
             .Cast<DataColumn>()
             .Select(x => x.ColumnName)
-            .Where(x => !table.PrimaryKeys.Contains(x))
+            .Where(x => !table.AutoIncrementKeys.Contains(x))
             .ToList();
         if (columns.Count == 0)
         {

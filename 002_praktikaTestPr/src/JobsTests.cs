@@ -119,6 +119,17 @@ public class JobsTests
         Assert.AreEqual("Сохранено", Dismiss(() => Button(form, "Сохранить").PerformClick()));
 
         Assert.AreEqual("После правки", Scalar("select name from app_user.authors where id = @p0", id));
+
+        // Both columns of book_tags are keys the user types, so an edited one is written as well.
+        var book = Scalar("insert into app_user.books (title) values (@p0) returning id", "Книга");
+        var before = Scalar("insert into app_user.tags (name) values (@p0) returning id", Guid.NewGuid().ToString());
+        var after = Scalar("insert into app_user.tags (name) values (@p0) returning id", Guid.NewGuid().ToString());
+        Scalar("insert into app_user.book_tags (book_id, tag_id) values (@p0, @p1)", book, before);
+        Dismiss(() => Combo(form).SelectedItem = "book_tags");
+        Type(grid, RowIndex(grid, "tag_id", before), "tag_id", after.ToString());
+        Assert.AreEqual("Сохранено", Dismiss(() => Button(form, "Сохранить").PerformClick()));
+
+        Assert.AreEqual(after, Scalar("select tag_id from app_user.book_tags where book_id = @p0", book));
     }
 
     [TestMethod]
