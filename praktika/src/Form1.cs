@@ -486,8 +486,7 @@ public partial class Form1 : Form
         {
             // Parameter names must match the @p numbering built by the caller with the same
             // offset.
-            var value = row[columns[i], version];
-            command.Parameters.AddWithValue($"p{offset + i}", value is DBNull ? DBNull.Value : value);
+            command.Parameters.AddWithValue($"p{offset + i}", row[columns[i], version]);
         }
     }
 
